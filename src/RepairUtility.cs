@@ -45,9 +45,9 @@ namespace ProportionalRepairBench
             // At 40 of 100 hit points with a base of 50, missing is 0.6 and the cost is ceil(30) =
             // 30; at 99 of 100 with base 20, 0.2 rounds up to 1, and the floor of 1 also applies
             // to an undamaged item.
-            float missingPercent = 1f - ((float)target.HitPoints / target.MaxHitPoints);
+            int missingHitPoints = target.MaxHitPoints - target.HitPoints;
             int baseCount = GetBaseMaterialCount(target);
-            return Math.Max(1, Mathf.CeilToInt(baseCount * missingPercent));
+            return Math.Max(1, (baseCount * missingHitPoints + target.MaxHitPoints - 1) / target.MaxHitPoints);
         }
 
         private static int GetBaseMaterialCount(Thing target)
