@@ -51,6 +51,8 @@ public class RepairScene
 
     public List<Thing> Stacks => map.listerThings.ThingsOfDef(material);
 
+    public int MaterialLeft => Stacks.Sum(stack => stack.stackCount);
+
     public Job FindJob() => DefDatabase<WorkGiverDef>.AllDefs.First(def => def.fixedBillGiverDefs.Contains(bench.def)).Worker.JobOnThing(pawn, bench);
 
     /// <summary>Ticks the pawn's job to its end; at saveAtTick a driver loaded from what the running one saves takes its place.</summary>
@@ -80,7 +82,7 @@ public class RepairScene
             JobCondition end = scene.TickToEnd(args.Last() == "save" ? (int)scene.bill.recipe.workAmount / 2 : -1);
             IntVec3 cell = scene.item.Position;
             string where = scene.bill.storeGroup.cells.Contains(cell) ? "in the stockpile" : cell == scene.bench.Position ? "at the bench" : cell == scene.pawn.Position ? "beside the pawn" : "where it lay";
-            Console.WriteLine($"Saved: {string.Join(" ", scene.saved ?? new())}\nLoaded: {string.Join(" ", scene.loaded ?? new())}\nHit points after: {scene.item.HitPoints}\n{scene.material.LabelCap} left: {scene.Stacks.Sum(stack => stack.stackCount)}\nItem at {cell}, {where}\nJob ended: {end}");
+            Console.WriteLine($"Saved: {string.Join(" ", scene.saved ?? new())}\nLoaded: {string.Join(" ", scene.loaded ?? new())}\nHit points after: {scene.item.HitPoints}\n{scene.material.LabelCap} left: {scene.MaterialLeft}\nItem at {cell}, {where}\nJob ended: {end}");
         }
         Messages.sent.ForEach(message => Console.WriteLine($"Message: {message}"));
     }

@@ -52,7 +52,7 @@ public class RepairJobTests
     public void RepairTakesMaterialInProportion()
     {
         RepairScene scene = Run(100);
-        Assert.Equal((100, 70, 1), (scene.item.HitPoints, scene.Stacks.Sum(stack => stack.stackCount), scene.bill.iterationsCompleted));
+        Assert.Equal((100, 70, 1), (scene.item.HitPoints, scene.MaterialLeft, scene.bill.iterationsCompleted));
     }
 
     [Fact]
@@ -60,7 +60,7 @@ public class RepairJobTests
     {
         RepairScene scene = Run(29, end: JobCondition.Incompletable);
         Assert.Equal("Not enough material to repair: needs 30 Steel.", Messages.sent.Last());
-        Assert.Equal((40, 29), (scene.item.HitPoints, scene.Stacks.Sum(stack => stack.stackCount)));
+        Assert.Equal((40, 29), (scene.item.HitPoints, scene.MaterialLeft));
     }
 
     [Theory]
@@ -111,6 +111,6 @@ public class RepairJobTests
         RepairScene scene = Run(100, 50);
         Assert.Equal(new object[] { 50f, "Steel", 30 }, new[] { "repairWorkLeft", "materialDef", "materialCost" }.Select(key => scene.saved[key]));
         Assert.Equal(scene.saved, scene.loaded);
-        Assert.Equal((100, 70), (scene.item.HitPoints, scene.Stacks.Sum(stack => stack.stackCount)));
+        Assert.Equal((100, 70), (scene.item.HitPoints, scene.MaterialLeft));
     }
 }
