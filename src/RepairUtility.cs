@@ -88,8 +88,12 @@ namespace ProportionalRepairBench
         public static bool TryConsumeMaterial(Pawn pawn, ThingDef materialDef, int count)
         {
             int remaining = count;
-            // The stacks are copied to a list before splitting and destroying them; if the total
-            // falls short, the units already taken stay destroyed and false is returned.
+            // Nothing is taken when the total falls short; the stacks are copied to a list before
+            // splitting and destroying them.
+            if (!HasEnoughMaterial(pawn, materialDef, count))
+            {
+                return false;
+            }
             foreach (Thing thing in AvailableMaterialStacks(pawn, materialDef).ToList())
             {
                 int take = Math.Min(remaining, thing.stackCount);

@@ -98,11 +98,11 @@ public class RepairJobTests
     [Theory, InlineData(0), InlineData(1), InlineData(2), InlineData(3), InlineData(4)]
     public void RepairEndsWhenItCannotGoOn(int change)
     {
-        RepairScene scene = new("weapon", 40, 100);
+        RepairScene scene = new("weapon", 40, 40);
         scene.pawn.StartJob(scene.FindJob());
-        new System.Action[] { () => scene.Stacks.ForEach(stack => stack.Destroy(DestroyMode.Vanish)), () => scene.item.Destroy(DestroyMode.Vanish), () => scene.bench.Destroy(DestroyMode.Vanish), () => scene.bill.suspended = true, () => scene.bill.DeletedOrDereferenced = true }[change]();
+        new System.Action[] { () => scene.Stacks[0].forbidden = true, () => scene.item.Destroy(DestroyMode.Vanish), () => scene.bench.Destroy(DestroyMode.Vanish), () => scene.bill.suspended = true, () => scene.bill.DeletedOrDereferenced = true }[change]();
         Assert.Equal(JobCondition.Incompletable, scene.TickToEnd());
-        Assert.Equal(40, scene.item.HitPoints);
+        Assert.Equal((40, 40), (scene.item.HitPoints, scene.MaterialLeft));
     }
 
     [Fact]
