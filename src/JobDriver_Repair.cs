@@ -1,7 +1,7 @@
 /*
  * Repairs the item in target B at a workbench. On start it fixes the work amount, material type
  * and material cost from the item's current damage, and ends the job when the map lacks enough
- * reachable material. Each tick it subtracts the pawn's WorkToMake value; when work reaches zero
+ * reachable material. Each tick it subtracts the pawn's work speed; when work reaches zero
  * it takes the material, sets B to full hit points, reports the iteration to the bill and moves on
  * to Store. The three fields are saved with the job.
  */
@@ -63,8 +63,8 @@ namespace ProportionalRepairBench
                     return;
                 }
                 table.UsedThisTick();
-                // With a stat value of 1 and 10 work, the repair finishes on the tenth tick.
-                repairWorkLeft -= pawn.GetStatValue(StatDefOf.WorkToMake);
+                // With a work speed of 1 and 10 work, the repair finishes on the tenth tick.
+                repairWorkLeft -= pawn.GetStatValue(StatDefOf.WorkSpeedGlobal);
                 pawn.GainComfortFromCellIfPossible();
                 if (repairWorkLeft > 0f)
                 {

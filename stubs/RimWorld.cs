@@ -30,7 +30,7 @@ public static class BillStoreModeDefOf
 
 public static class StatDefOf
 {
-    public static StatDef WorkToMake;
+    public static StatDef WorkSpeedGlobal;
 }
 
 public static class MessageTypeDefOf

@@ -108,7 +108,9 @@ public class RepairJobTests
     [Fact]
     public void SavedRepairGoesOnInALoadedDriver()
     {
-        RepairScene scene = Run(100, 50);
+        StatDefOf.WorkSpeedGlobal.defaultBaseValue = 2f;
+        RepairScene scene = Run(100, 25);
+        StatDefOf.WorkSpeedGlobal.defaultBaseValue = 1f;
         Assert.Equal(new object[] { 50f, "Steel", 30 }, new[] { "repairWorkLeft", "materialDef", "materialCost" }.Select(key => scene.saved[key]));
         Assert.Equal(scene.saved, scene.loaded);
         Assert.Equal((100, 70), (scene.item.HitPoints, scene.MaterialLeft));
