@@ -21,14 +21,13 @@ namespace ProportionalRepairBench
             {
                 // Only these fields carry over; anything else the base job set, such as target C
                 // or count, is not kept.
-                Job replacement = new Job(recipeWorker.Job, job.targetA)
+                return new Job(recipeWorker.Job, job.targetA)
                 {
                     targetQueueB = job.targetQueueB,
                     countQueue = job.countQueue,
                     haulMode = job.haulMode,
                     bill = job.bill
                 };
-                return replacement;
             }
             return job;
         }
