@@ -63,7 +63,7 @@ namespace ProportionalRepairBench
             {
                 // Picks the same material GetMaterialDef returns, so the cost is counted in the
                 // units that will be consumed.
-                ThingDef preferredDef = target.def.IsApparel ? GetMaterialDef(target) : ThingDefOf.Steel;
+                ThingDef preferredDef = GetMaterialDef(target);
                 ThingDefCountClass entry = target.def.costList.FirstOrDefault(c => c.thingDef == preferredDef);
                 if (entry != null)
                 {
