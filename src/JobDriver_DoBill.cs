@@ -54,7 +54,7 @@ namespace ProportionalRepairBench
                     }
                 }
                 pawn.carryTracker.TryStartCarry(thing, thing.stackCount, reserve: true);
-                pawn.carryTracker.TryDropCarriedThing(pawn.Position, ThingPlaceMode.Near, out var _);
+                pawn.carryTracker.TryDropCarriedThing(pawn.Position, ThingPlaceMode.Near, out _);
                 pawn.jobs.EndCurrentJob(JobCondition.Succeeded);
             };
             return toil;
@@ -97,7 +97,7 @@ namespace ProportionalRepairBench
             yield return gotoBillGiver;
             // The work toil fails if the pawn cannot touch the bench from its interaction cell, or
             // if items placed at A despawn or become forbidden.
-            yield return ToilFailConditions.FailOnCannotTouch(DoBill().FailOnDespawnedNullOrForbiddenPlacedThings(TargetIndex.A), TargetIndex.A, PathEndMode.InteractionCell);
+            yield return DoBill().FailOnDespawnedNullOrForbiddenPlacedThings(TargetIndex.A).FailOnCannotTouch(TargetIndex.A, PathEndMode.InteractionCell);
             yield return Store();
             // Reached only when Store set a valid cell in C, because every other path already
             // ended the job.

@@ -6,6 +6,7 @@
  * to Store. The three fields are saved with the job.
  */
 using System;
+using System.Collections.Generic;
 using Verse;
 using Verse.AI;
 using RimWorld;
@@ -79,7 +80,7 @@ namespace ProportionalRepairBench
                     return;
                 }
                 target.HitPoints = target.MaxHitPoints;
-                job.bill.Notify_IterationCompleted(pawn, new System.Collections.Generic.List<Thing> { target });
+                job.bill.Notify_IterationCompleted(pawn, new List<Thing> { target });
                 ReadyForNextToil();
             };
             // The toil never finishes by itself; only ReadyForNextToil or EndCurrentJob move past

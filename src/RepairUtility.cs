@@ -10,7 +10,6 @@ using System.Linq;
 using Verse;
 using Verse.AI;
 using RimWorld;
-using UnityEngine;
 
 namespace ProportionalRepairBench
 {

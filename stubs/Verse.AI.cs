@@ -222,5 +222,5 @@ public static class Toils_Haul
 
 public static class ToilFailConditions
 {
-    public static Toil FailOnCannotTouch(Toil toil, TargetIndex ind, PathEndMode peMode) => toil.FailOn(() => toil.actor.CurJob.GetTarget(ind).Thing.unreachable);
+    public static Toil FailOnCannotTouch(this Toil toil, TargetIndex ind, PathEndMode peMode) => toil.FailOn(() => toil.actor.CurJob.GetTarget(ind).Thing.unreachable);
 }
